@@ -101,9 +101,9 @@ namespace TaldaRa.ExcelManager
                 {
                     // read the value and convert it into a string
                     NPOI.SS.UserModel.ICell cell = headerRow.GetCell(j);
-                    // StringCellValue is read only to screen out blank headers. A numeric or
-                    // formula header cell may throw here instead of being skipped.
-                    if (cell == null || string.IsNullOrEmpty(cell.StringCellValue))
+                    // Only a text cell that holds some text makes a column. Blank, numeric,
+                    // boolean and formula header cells are skipped.
+                    if (cell == null || cell.CellType != NPOI.SS.UserModel.CellType.String || string.IsNullOrEmpty(cell.StringCellValue))
                     {
                         EnerLinxDotCom.Diagnostics.ExTrace.WriteLineIf(true, string.Format("Invalid cell in header row, column {0}", j+1));
                         continue;
@@ -209,7 +209,7 @@ namespace TaldaRa.ExcelManager
                 NPOI.SS.UserModel.ICell cell = headerRow.GetCell(j);
                 // This is the same header screening as in ReadData. Blank or non-text headers are
                 // skipped and leave no column.
-                if (cell == null || string.IsNullOrEmpty(cell.StringCellValue))
+                if (cell == null || cell.CellType != NPOI.SS.UserModel.CellType.String || string.IsNullOrEmpty(cell.StringCellValue))
                 {
                     EnerLinxDotCom.Diagnostics.ExTrace.WriteLineIf(true, string.Format("Invalid cell in header row, column {0}", j + 1));
                     continue;

@@ -109,6 +109,23 @@ namespace TaldaRa.ExcelManager.Tests
             AssertTable(ExcelFileManager.ReadData(path).Tables[0], columns, rows);
             AssertTable(ExcelFileManager.ReadFileIntoDataTable(path), columns, rows);
         }
+
+        [Fact]
+        public void Reading_SkipsHeaderCellsThatAreNotText()
+        {
+            var path = MakeWorkbook("book.xlsx", new[]
+            {
+                new object[] { "Name", 2024, "City", true, "=1+1" },
+                new object[] { "Ann", 7, "Oslo", "b", "f" },
+            });
+            var columns = new[] { "Name", "City" };
+            var row     = new[] { "Ann", "Oslo" };
+
+            var lines = Traced(() => AssertTable(ExcelFileManager.ReadData(path).Tables[0], columns, row));
+            AssertTable(ExcelFileManager.ReadFileIntoDataTable(path), columns, row);
+
+            Assert.Equal(new[] { 2, 4, 5 }.Select(c => "Invalid cell in header row, column " + c), lines);
+        }
         #endregion
 
         #region Writing rules
