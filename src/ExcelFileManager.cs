@@ -88,11 +88,13 @@ namespace TaldaRa.ExcelManager
                 answer.Tables.Add(dt);
 
                 // prepare to deal with all the cells in the header row
-                NPOI.SS.UserModel.IRow headerRow = sheet.GetRow(0);
+                NPOI.SS.UserModel.IRow headerRow = sheet.GetRow(sheet.FirstRowNum);
                 var  rows         = sheet.GetRowEnumerator();
                 // LastCellNum is one past the last header cell's index, so it serves directly as
-                // the loop bound. Header cells past it are never read.
-                int  cellCount    = headerRow.LastCellNum;
+                // the loop bound. Header cells past it are never read. The header is the first
+                // row the sheet holds, the one the row loop skips; an empty sheet has none and
+                // gives an empty table.
+                int  cellCount    = headerRow?.LastCellNum ?? 0;
                 int  rowCount     = sheet.LastRowNum;
                 List<int> columns = new List<int>();
 
@@ -196,9 +198,9 @@ namespace TaldaRa.ExcelManager
             NPOI.SS.UserModel.ISheet sheet = wb.GetSheetAt(0);
 
             // prepare to deal with all the cells in the header row
-            NPOI.SS.UserModel.IRow headerRow = sheet.GetRow(0);
+            NPOI.SS.UserModel.IRow headerRow = sheet.GetRow(sheet.FirstRowNum);
             var rows = sheet.GetRowEnumerator();
-            int cellCount = headerRow.LastCellNum;
+            int cellCount = headerRow?.LastCellNum ?? 0;
             int rowCount = sheet.LastRowNum;
             List<int> columns = new List<int>();
 

@@ -29,16 +29,18 @@ namespace TaldaRa.ExcelManager.Tests
         {
             var path = MakeWorkbook("book" + extension,
                 new[] { new object[] { "Name", "Age" }, new object[] { "Ann", 7 } },
-                new[] { new object[] { "City" }, new object[] { "Oslo" }, new object[] { "Bergen" } });
+                new[] { new object[] { "City" }, new object[] { "Oslo" }, new object[] { "Bergen" } },
+                new object[0][]);
 
             var dataSet = ExcelFileManager.ReadData(path);
 
             Assert.Equal("book", dataSet.DataSetName);
-            Assert.Equal(2, dataSet.Tables.Count);
+            Assert.Equal(3, dataSet.Tables.Count);
             Assert.Equal("Sheet1", dataSet.Tables[0].TableName);
             AssertTable(dataSet.Tables[0], new[] { "Name", "Age" }, new[] { "Ann", "7" });
             Assert.Equal("Sheet2", dataSet.Tables[1].TableName);
             AssertTable(dataSet.Tables[1], new[] { "City" }, new[] { "Oslo" }, new[] { "Bergen" });
+            AssertTable(dataSet.Tables[2], new string[0]);
         }
 
         [Fact]
@@ -49,6 +51,8 @@ namespace TaldaRa.ExcelManager.Tests
                 new[] { new object[] { "City" }, new object[] { "Oslo" } });
 
             AssertTable(ExcelFileManager.ReadFileIntoDataTable(path), new[] { "Name" }, new[] { "Ann" });
+            var headerInSecondRow = MakeWorkbook("second.xlsx", new[] { null, new object[] { "Name" }, new object[] { "Ann" } });
+            AssertTable(ExcelFileManager.ReadFileIntoDataTable(headerInSecondRow), new[] { "Name" }, new[] { "Ann" });
         }
 
         [Fact]
@@ -198,7 +202,8 @@ namespace TaldaRa.ExcelManager.Tests
         #region Helpers
         /// <summary>
         /// Writes a workbook with one sheet a given array of rows: a string is a text cell (a formula
-        /// where it starts with '='), a bool a boolean cell, any other value a number, null no cell.
+        /// where it starts with '='), a bool a boolean cell, any other value a number, null no cell or
+        /// no row.
         /// </summary>
         private string MakeWorkbook(string name, params object[][][] sheets)
         {
@@ -210,6 +215,8 @@ namespace TaldaRa.ExcelManager.Tests
                 var sheet = wb.CreateSheet("Sheet" + (s + 1));
                 for (int r = 0; r < sheets[s].Length; ++r)
                 {
+                    if (sheets[s][r] == null)
+                        continue;
                     var row = sheet.CreateRow(r);
                     for (int c = 0; c < sheets[s][r].Length; ++c)
                     {
