@@ -381,17 +381,16 @@ namespace TaldaRa.ExcelManager
 
             // define general (dynamic) formatting cell syles...
             _generalLeftJustifiedStyle          = wb.CreateCellStyle();
-            // The "general" styles carry a date-time format, so any value that falls through to
-            // them displays as a date.
-            _generalLeftJustifiedStyle.DataFormat=NPOI.HSSF.UserModel.HSSFDataFormat.GetBuiltinFormat("m/d/yyyy h:mm:ss");
+            // The "general" styles show each value in Excel's General format.
+            _generalLeftJustifiedStyle.DataFormat=NPOI.HSSF.UserModel.HSSFDataFormat.GetBuiltinFormat("General");
             _generalLeftJustifiedStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Left;
 
             _generalCenterJustifiedStyle        = wb.CreateCellStyle();
-            _generalCenterJustifiedStyle.DataFormat = NPOI.HSSF.UserModel.HSSFDataFormat.GetBuiltinFormat("m/d/yyyy h:mm:ss");
+            _generalCenterJustifiedStyle.DataFormat = NPOI.HSSF.UserModel.HSSFDataFormat.GetBuiltinFormat("General");
             _generalCenterJustifiedStyle.Alignment  = NPOI.SS.UserModel.HorizontalAlignment.Center;
 
             _generalRightJustifiedStyle         = wb.CreateCellStyle();
-            _generalRightJustifiedStyle.DataFormat = NPOI.HSSF.UserModel.HSSFDataFormat.GetBuiltinFormat("m/d/yyyy h:mm:ss");
+            _generalRightJustifiedStyle.DataFormat = NPOI.HSSF.UserModel.HSSFDataFormat.GetBuiltinFormat("General");
             _generalRightJustifiedStyle.Alignment  = NPOI.SS.UserModel.HorizontalAlignment.Right;
 
             // some text styles
@@ -407,7 +406,7 @@ namespace TaldaRa.ExcelManager
             _textRightJustifiedStyle.DataFormat = NPOI.HSSF.UserModel.HSSFDataFormat.GetBuiltinFormat("@");
             _textRightJustifiedStyle.Alignment  = NPOI.SS.UserModel.HorizontalAlignment.Right;
 
-            // some date styles (same as the general, but still...
+            // some date styles
             var dateFormat                       = wb.CreateDataFormat().GetFormat("m/d/yyyy h:mm:ss");
 
             _dateLeftJustifiedStyle             = wb.CreateCellStyle();
@@ -627,8 +626,7 @@ namespace TaldaRa.ExcelManager
             }
             else
             {
-                // Other types, including ints and decimals, get the general style, which has a
-                // date-time format.
+                // Other types, including ints and decimals, get the general style.
                 append = _generalLeftJustifiedStyle;
             }
 

@@ -162,6 +162,7 @@ namespace TaldaRa.ExcelManager.Tests
             Assert.Equal(id.ToString(), cells.GetCell(4).StringCellValue);
             Assert.Equal("1.5,2.1235", cells.GetCell(5).StringCellValue);
             Assert.Equal(42, cells.GetCell(6).NumericCellValue);
+            Assert.Equal("General", cells.GetCell(6).CellStyle.GetDataFormatString());
             Assert.Equal("", cells.GetCell(7).StringCellValue);
             Assert.Equal(new[] { "Boolean", "Numeric", "String", "String", "String", "String", "Numeric", "String" },
                 cells.Cells.Select(c => c.CellType.ToString()));
