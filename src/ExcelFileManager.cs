@@ -79,6 +79,8 @@ namespace TaldaRa.ExcelManager
             }
 
             var answer = new EF5.DataTables.EF5DataSet(Path.GetFileNameWithoutExtension(filename));
+            // a formula cell is read as the value the file keeps for it, shown as Excel shows it
+            var formulaFormatter = new NPOI.SS.UserModel.DataFormatter { UseCachedValuesForFormulaCells = true };
 
             // load each sheet into a data table
             for (int i = 0; i < wb.NumberOfSheets; i++)
@@ -151,7 +153,7 @@ namespace TaldaRa.ExcelManager
                         // an empty cell is not a good thing, we still need to fill it in for clients
                         // to have consistent array size, so we fill it with zls
                         if (cell != null)
-                            dataTableRow[columnIndex] = cell.ToString();
+                            dataTableRow[columnIndex] = cell.CellType == NPOI.SS.UserModel.CellType.Formula ? formulaFormatter.FormatCellValue(cell) : cell.ToString();
                         else
                         {
                             // Every column is always assigned a value, so each row has one entry
@@ -193,6 +195,8 @@ namespace TaldaRa.ExcelManager
             }
 
             var answer = new EF5.DataTables.EF5DataTable();
+            // a formula cell is read as the value the file keeps for it, shown as Excel shows it
+            var formulaFormatter = new NPOI.SS.UserModel.DataFormatter { UseCachedValuesForFormulaCells = true };
 
             // Only the first sheet is read; any other sheets are ignored.
             NPOI.SS.UserModel.ISheet sheet = wb.GetSheetAt(0);
@@ -253,7 +257,7 @@ namespace TaldaRa.ExcelManager
                     // an empty cell is not a good thing, we still need to fill it in for clients
                     // to have consistent array size, so we fill it with zls
                     if (cell != null)
-                        dataTableRow[columnIndex] = cell.ToString();
+                        dataTableRow[columnIndex] = cell.CellType == NPOI.SS.UserModel.CellType.Formula ? formulaFormatter.FormatCellValue(cell) : cell.ToString();
                     else
                     {
                         dataTableRow[columnIndex] = string.Empty;

@@ -28,7 +28,7 @@ namespace TaldaRa.ExcelManager.Tests
         public void ReadData_ReadsEverySheetIntoATable(string extension)
         {
             var path = MakeWorkbook("book" + extension,
-                new[] { new object[] { "Name", "Age" }, new object[] { "Ann", 7 } },
+                new[] { new object[] { "Name", "Age", "Next" }, new object[] { "Ann", 7, "=B2+1" } },
                 new[] { new object[] { "City" }, new object[] { "Oslo" }, new object[] { "Bergen" } },
                 new object[0][]);
 
@@ -37,7 +37,7 @@ namespace TaldaRa.ExcelManager.Tests
             Assert.Equal("book", dataSet.DataSetName);
             Assert.Equal(3, dataSet.Tables.Count);
             Assert.Equal("Sheet1", dataSet.Tables[0].TableName);
-            AssertTable(dataSet.Tables[0], new[] { "Name", "Age" }, new[] { "Ann", "7" });
+            AssertTable(dataSet.Tables[0], new[] { "Name", "Age", "Next" }, new[] { "Ann", "7", "8" });
             Assert.Equal("Sheet2", dataSet.Tables[1].TableName);
             AssertTable(dataSet.Tables[1], new[] { "City" }, new[] { "Oslo" }, new[] { "Bergen" });
             AssertTable(dataSet.Tables[2], new string[0]);
@@ -51,8 +51,8 @@ namespace TaldaRa.ExcelManager.Tests
                 new[] { new object[] { "City" }, new object[] { "Oslo" } });
 
             AssertTable(ExcelFileManager.ReadFileIntoDataTable(path), new[] { "Name" }, new[] { "Ann" });
-            var headerInSecondRow = MakeWorkbook("second.xlsx", new[] { null, new object[] { "Name" }, new object[] { "Ann" } });
-            AssertTable(ExcelFileManager.ReadFileIntoDataTable(headerInSecondRow), new[] { "Name" }, new[] { "Ann" });
+            var headerInSecondRow = MakeWorkbook("second.xlsx", new[] { null, new object[] { "Name", "Sum" }, new object[] { "Ann", "=1+1" } });
+            AssertTable(ExcelFileManager.ReadFileIntoDataTable(headerInSecondRow), new[] { "Name", "Sum" }, new[] { "Ann", "2" });
         }
 
         [Fact]
@@ -202,8 +202,8 @@ namespace TaldaRa.ExcelManager.Tests
 
         #region Helpers
         /// <summary>
-        /// Writes a workbook with one sheet a given array of rows: a string is a text cell (a formula
-        /// where it starts with '='), a bool a boolean cell, any other value a number, null no cell or
+        /// Writes a workbook with one sheet a given array of rows: a string is a text cell (a formula,
+        /// saved with its value as Excel saves it, where it starts with '='), a bool a boolean cell, any other value a number, null no cell or
         /// no row.
         /// </summary>
         private string MakeWorkbook(string name, params object[][][] sheets)
@@ -237,6 +237,7 @@ namespace TaldaRa.ExcelManager.Tests
                 }
             }
 
+            wb.GetCreationHelper().CreateFormulaEvaluator().EvaluateAll();
             var path = Path.Combine(_folder, name);
             using (var stream = File.Create(path))
                 wb.Write(stream);
