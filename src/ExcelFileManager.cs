@@ -324,9 +324,12 @@ namespace TaldaRa.ExcelManager
             for (int i = 0; i < dataSet.Tables.Count; ++i)
             {
                 var dataTable = dataSet.Tables[i];
-                // When there are several tables, their own names are used as they are. Those names
-                // are neither shortened nor cleaned, and duplicates are not checked.
+                // When there are several tables, their own names are used. A name that Excel
+                // refuses (empty, too long, with a forbidden character or already taken) is cleaned
+                // and gets the table's number.
                 var sheetName= dataSet.Tables.Count == 1 ? title : dataTable.TableName;
+                if (sheetName.Length == 0 || sheetName.Length > MAX_EXCEL_TITLE_LENGTH || sheetName.IndexOfAny(VerbotenChars) >= 0 || wb.GetSheetIndex(sheetName) >= 0)
+                    sheetName = FixWorksheetTitle(sheetName) + string.Format(UniqeCountFormat, i + 1);
 
                 // setup the sheet name
                 var ws = wb.CreateSheet(sheetName);
