@@ -577,9 +577,9 @@ namespace TaldaRa.ExcelManager
                         // concantenate each value into one string
                         var valAsArr = (double[])val;
                         // Each value keeps at most four decimals, with no trailing zeros. For
-                        // example, {1.5, 2.123456} becomes "1.5,2.1235". The current culture's
-                        // decimal separator applies.
-                        var arrAsString = string.Join(",", valAsArr.Select(p => p.ToString("0.####")));
+                        // example, {1.5, 2.123456} becomes "1.5,2.1235". The decimal separator is
+                        // always '.', so the commas only separate values.
+                        var arrAsString = string.Join(",", valAsArr.Select(p => p.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture)));
 
                         cell.SetCellValue(arrAsString);
                         cell.SetCellType(NPOI.SS.UserModel.CellType.String);
