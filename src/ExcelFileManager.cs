@@ -358,16 +358,16 @@ namespace TaldaRa.ExcelManager
             _titleCellFont = wb.CreateFont();
 
             _titleCellFont.FontName     = "Arial";
-            _titleCellFont.FontHeightInPoints = (short)14;
+            _titleCellFont.FontHeightInPoints = 14;
             _titleCellFont.Boldweight   = (short)NPOI.SS.UserModel.FontBoldWeight.Bold;
-            _titleCellFont.Color        = (short)NPOI.HSSF.Util.HSSFColor.Black.Index;
+            _titleCellFont.Color        = NPOI.HSSF.Util.HSSFColor.Black.Index;
 
             _headerCellFont = wb.CreateFont();
 
             _headerCellFont.FontName    = "Arial";
-            _headerCellFont.FontHeightInPoints = (short)12;
+            _headerCellFont.FontHeightInPoints = 12;
             _headerCellFont.Boldweight  = (short)NPOI.SS.UserModel.FontBoldWeight.Bold;
-            _headerCellFont.Color       = (short)NPOI.HSSF.Util.HSSFColor.Black.Index;
+            _headerCellFont.Color       = NPOI.HSSF.Util.HSSFColor.Black.Index;
 
             // create the title cell syles
             _titleCellSyle                      = wb.CreateCellStyle();
