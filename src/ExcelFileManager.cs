@@ -97,7 +97,6 @@ namespace TaldaRa.ExcelManager
                 // row the sheet holds, the one the row loop skips; an empty sheet has none and
                 // gives an empty table.
                 int  cellCount    = headerRow?.LastCellNum ?? 0;
-                int  rowCount     = sheet.LastRowNum;
                 List<int> columns = new List<int>();
 
                 // first poop out the header row and create column definitions for them
@@ -205,7 +204,6 @@ namespace TaldaRa.ExcelManager
             NPOI.SS.UserModel.IRow headerRow = sheet.GetRow(sheet.FirstRowNum);
             var rows = sheet.GetRowEnumerator();
             int cellCount = headerRow?.LastCellNum ?? 0;
-            int rowCount = sheet.LastRowNum;
             List<int> columns = new List<int>();
 
             // first poop out the header row and create column definitions for them
@@ -493,13 +491,11 @@ namespace TaldaRa.ExcelManager
                 if (wb is XSSFWorkbook) { rsCol = new XSSFRichTextString(columnName); }
                 else { rsCol = new HSSFRichTextString(columnName); }
 
-                NPOI.SS.UserModel.IRichTextString rcol = rsCol;
-
                 // set up the default (blank) cell format so it matches the data we are exporting
                 cell.CellStyle = FindAppropriateCellStyle(dataTable.Columns[i], dataTable.Columns[i].ColumnName);
 
                 // apply our header value and move on!
-                cell.SetCellValue(rcol);
+                cell.SetCellValue(rsCol);
             }
 
             // now add each row
