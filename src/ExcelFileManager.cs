@@ -609,7 +609,7 @@ namespace TaldaRa.ExcelManager
         /// <returns></returns>
         private static NPOI.SS.UserModel.ICellStyle FindAppropriateCellStyle(EF5.DataTables.EF5DataColumn col, object val)
         {
-            NPOI.SS.UserModel.ICellStyle append = null;
+            NPOI.SS.UserModel.ICellStyle style = null;
 
             if (val == null)
                 val = string.Empty;
@@ -617,23 +617,23 @@ namespace TaldaRa.ExcelManager
             // Empty values arrive here as strings and get the text style.
             if (val is string)
             {
-                append = _textLeftJustifiedStyle;
+                style = _textLeftJustifiedStyle;
             }
             else if (val is double)
             {
-                append = _numberLeftJustifiedStyle;
+                style = _numberLeftJustifiedStyle;
             }
             else if (val is DateTime?)
             {
-                append = _dateLeftJustifiedStyle;
+                style = _dateLeftJustifiedStyle;
             }
             else
             {
                 // Other types, including ints and decimals, get the general style.
-                append = _generalLeftJustifiedStyle;
+                style = _generalLeftJustifiedStyle;
             }
 
-            return append;
+            return style;
         }
 
         /// <summary>
