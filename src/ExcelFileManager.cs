@@ -653,8 +653,8 @@ namespace TaldaRa.ExcelManager
             foreach (var c in title)
             {
                 // The forbidden characters are removed after cutting, so the result can be shorter
-                // than 27. For example, "a:b" becomes "ab". A title made only of forbidden
-                // characters becomes empty.
+                // than MAX_TITLE_LENGTH. For example, "a:b" becomes "ab". A title made only of
+                // forbidden characters becomes empty.
                 if (Array.IndexOf(VerbotenChars, c) == -1)
                     sb.Append(c);
             }
